@@ -23,11 +23,10 @@ namespace RemedyGate.Services
             if (infos == null || infos.Length == 0)
                 return null;
 
-            // The version is taken from the last argument even when that entry is null, in which
-            // case Last().Version throws.
+            // The version is taken from the last entry that is not null.
             var merged = new UpdateInfo
             {
-                Version = infos.Last().Version,
+                Version = infos.LastOrDefault(i => i != null)?.Version,
                 Files = new List<UpdateFileMeta>()
             };
 
