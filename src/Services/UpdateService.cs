@@ -33,6 +33,7 @@ namespace RemedyGate.Services
             CustomClientOption customClient, List<CustomFilePackage> customFilePackages, 
             Action<string> progressCallback = null, System.Threading.CancellationToken cancellationToken = default)
         {
+            progressCallback += OnCheckProgressChanged;
             try
             {
                 // Используем UpdateInfoMerger для получения объединенной информации
@@ -142,6 +143,7 @@ namespace RemedyGate.Services
             {
                 Logger.Log($"CheckForUpdates error: {ex.Message}");
                 progressCallback?.Invoke($"Check failed: {ex.Message}");
+                OnUpdateCheckFailed(ex.Message);
                 return false;
             }
         }
