@@ -65,9 +65,10 @@ namespace RemedyGate.Services
 
             // 1. 基础Core更新
             string baseUpdateUrl = server.GetFullUpdateUrl(core.BaseUpdateUrl);
-            // A failed download returns null, so a missing base list silently leaves the merge to
-            // the later sources.
-            var baseUpdateInfo = await DownloadUpdateInfoAsync(baseUpdateUrl);
+            // The base list is required: a failed download fails the merge instead of returning
+            // a partial list.
+            var baseUpdateInfo = await DownloadUpdateInfoAsync(baseUpdateUrl)
+                ?? throw new System.InvalidOperationException($"Base update list could not be loaded: {baseUpdateUrl}");
 
             // Only the first "UpdateInfo.xml" occurrence matters in practice, but Replace removes
             // every occurrence in the URL, including in the host or path.
@@ -176,9 +177,8 @@ namespace RemedyGate.Services
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = System.TimeSpan.FromSeconds(10);
 
-                // The tick suffix defeats caching; it is appended with "?", so a URL that already
-                // has a query string gets a second "?".
-                var response = await httpClient.GetStringAsync(url + "?t=" + System.DateTime.Now.Ticks);
+                // The tick suffix defeats caching; it joins an existing query string with "&".
+                var response = await httpClient.GetStringAsync(url + (url.Contains('?') ? "&" : "?") + "t=" + System.DateTime.Now.Ticks);
 
                 var serializer = new XmlSerializer(typeof(UpdateInfo));
                 using var reader = new StringReader(response);

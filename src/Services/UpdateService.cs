@@ -539,7 +539,7 @@ namespace RemedyGate.Services
                     }
                     else
                     {
-                        Logger.Log($"⚠ File not found after extraction: {fileMeta.Name}");
+                        throw new FileNotFoundException($"File not found after extraction: {fileMeta.Name}");
                     }
                 }
             }
@@ -649,7 +649,7 @@ namespace RemedyGate.Services
         {
             try
             {
-                string content = await _httpClient.GetStringAsync(url + "?t=" + DateTime.Now.Ticks);
+                string content = await _httpClient.GetStringAsync(url + (url.Contains('?') ? "&" : "?") + "t=" + DateTime.Now.Ticks);
                 using (StringReader reader = new StringReader(content))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(UpdateInfo));
@@ -812,10 +812,10 @@ namespace RemedyGate.Services
             {
                 Logger.Log($"Archive contains {archive.Entries.Count} entries");
 
-                // Ищем файлы по имени в архиве, не обращая внимания на путь
+                // Ищем файлы по имени в архиве; из одноимённых записей в разных папках берём ту, чей путь совпадает
                 var entriesByFileName = archive.Entries
                     .Where(e => !string.IsNullOrEmpty(e.Name))
-                    .ToDictionary(e => Path.GetFileName(e.Name), e => e, StringComparer.OrdinalIgnoreCase);
+                    .ToLookup(e => Path.GetFileName(e.Name), StringComparer.OrdinalIgnoreCase);
 
                 foreach (var fileMeta in expectedFiles)
                 {
@@ -823,7 +823,10 @@ namespace RemedyGate.Services
 
                     string fileName = Path.GetFileName(fileMeta.Name);
 
-                    if (entriesByFileName.TryGetValue(fileName, out ZipArchiveEntry entry))
+                    ZipArchiveEntry entry = entriesByFileName[fileName]
+                        .OrderByDescending(e => string.Equals(e.FullName.Replace('\\', '/'), fileMeta.Name.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                        .FirstOrDefault();
+                    if (entry != null)
                     {
                         try
                         {
@@ -904,7 +907,7 @@ namespace RemedyGate.Services
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
-                string content = await httpClient.GetStringAsync(url + "?t=" + DateTime.Now.Ticks);
+                string content = await httpClient.GetStringAsync(url + (url.Contains('?') ? "&" : "?") + "t=" + DateTime.Now.Ticks);
                 using StringReader reader = new StringReader(content);
                 XmlSerializer serializer = new XmlSerializer(typeof(UpdateInfo));
                 return (UpdateInfo)serializer.Deserialize(reader);

@@ -146,15 +146,14 @@ namespace RemedyGate.ViewModels
             profile.OptionSavePassword = OptionSavePassword;
             
             // Defaults for fields not in dialog
-            profile.ServerType = "Default";
-            // These overwrite whatever the original held, because the original may be the object
-            // being filled.
-            profile.UseProxy = false;
-            profile.ProxyName = "";
-            profile.OptionFastLogin = false;
-            profile.OptionRunUoam = false;
-            profile.OptionEnableLogger = false;
-            profile.OptionHighPerformance = false;
+            profile.ServerType = original?.ServerType ?? "Default";
+            // An edited original keeps its own values; a new profile gets the defaults.
+            profile.UseProxy = original?.UseProxy ?? false;
+            profile.ProxyName = original?.ProxyName ?? "";
+            profile.OptionFastLogin = original?.OptionFastLogin ?? false;
+            profile.OptionRunUoam = original?.OptionRunUoam ?? false;
+            profile.OptionEnableLogger = original?.OptionEnableLogger ?? false;
+            profile.OptionHighPerformance = original?.OptionHighPerformance ?? false;
             // With an original, this reassigns its own value. A new profile starts unselected.
             profile.IsSelected = original?.IsSelected ?? false;
 

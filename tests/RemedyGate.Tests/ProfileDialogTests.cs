@@ -13,7 +13,8 @@ namespace RemedyGate.Tests
         [Fact]
         public void AnEncodedProfileIsShownDecodedAndSavedEncodedInPlace()
         {
-            var original = new OrionProfile { Account = Base64("user"), Password = Base64("secret"), Base64Encrypted = true, IsSelected = true };
+            var original = new OrionProfile { Account = Base64("user"), Password = Base64("secret"), Base64Encrypted = true, IsSelected = true,
+                ServerType = "Shard", UseProxy = true, ProxyName = "proxy", OptionFastLogin = true };
             var dialog = new OrionProfileDialogViewModel(original);
             Assert.Equal("user", dialog.Account);
             Assert.Equal("secret", dialog.Password);
@@ -25,6 +26,9 @@ namespace RemedyGate.Tests
             Assert.Same(original, saved);
             Assert.True(saved.Base64Encrypted);
             Assert.True(saved.IsSelected);
+            Assert.Equal("Shard", saved.ServerType);
+            Assert.True(saved.UseProxy && saved.OptionFastLogin);
+            Assert.Equal("proxy", saved.ProxyName);
             Assert.Equal(Base64("player"), saved.Account);
             Assert.Equal(Base64("pässwort"), saved.Password);
 

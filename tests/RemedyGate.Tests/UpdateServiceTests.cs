@@ -71,12 +71,13 @@ namespace RemedyGate.Tests
             Assert.Equal("Updates needed: 1 missing, 1 outdated", _messages.Last());
             Assert.Equal(_messages, events);
 
-            var unserved = new ServerCore { Name = "empty", BaseUpdateUrl = _web.Url + "/nothing" };
-            Assert.False(await _service.CheckForUpdates(_server, unserved, null, null, _messages.Add));
-            Assert.Equal("No update information available", _messages.Last());
-
             string failure = null;
             _service.UpdateCheckFailed += (_, message) => failure = message;
+            var unserved = new ServerCore { Name = "empty", BaseUpdateUrl = _web.Url + "/nothing", CustomClientsUrl = _core.CustomClientsUrl };
+            Assert.False(await Check(unserved));
+            Assert.StartsWith("Base update list could not be loaded", failure);
+
+            failure = null;
             Assert.False(await Check(null));
             Assert.NotNull(failure);
         }
@@ -136,6 +137,11 @@ namespace RemedyGate.Tests
 
             await _service.DownloadCustomClientOnly(_server, _core, _client, null);
             Assert.Equal("custom b", ReadClientFile("data/b.txt"));
+
+            _web.AddSource("clients/twins", "twins.zip", ("x/same.txt", "x"), ("y/same.txt", "y"));
+            await _service.DownloadCustomClientOnly(_server, _core, new CustomClientOption { Name = "twins" }, null);
+            Assert.Equal("x", ReadClientFile("x/same.txt"));
+            Assert.Equal("y", ReadClientFile("y/same.txt"));
         }
 
         [Fact]
