@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Xml.Serialization;
 using System.Threading.Tasks;
 using System.Collections.Generic;

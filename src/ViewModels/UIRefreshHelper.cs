@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using System.Windows.Threading;
-using System.Timers;
 
 namespace RemedyGate.ViewModels
 {
