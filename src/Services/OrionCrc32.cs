@@ -62,9 +62,8 @@ namespace RemedyGate.Services
         /// </summary>
         public static string ComputeString(byte[] data)
         {
-            var hash = Compute(data);
-            // "X8" already gives upper-case, zero-padded output, e.g. 0x1A2B gives "00001A2B".
-            return hash.ToString("X8").ToUpperInvariant();
+            // "X8" gives upper-case, zero-padded output, e.g. 0x1A2B gives "00001A2B".
+            return Compute(data).ToString("X8");
         }
 
         /// <summary>

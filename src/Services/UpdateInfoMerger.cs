@@ -72,7 +72,7 @@ namespace RemedyGate.Services
 
             // Only the first "UpdateInfo.xml" occurrence matters in practice, but Replace removes
             // every occurrence in the URL, including in the host or path.
-            if (baseUpdateInfo?.Files != null)
+            if (baseUpdateInfo.Files != null)
             {
                 // 计算下载基础URL (去掉 UpdateInfo.xml)
                 string baseUrl = baseUpdateUrl.Replace("UpdateInfo.xml", "").TrimEnd('/');

@@ -268,7 +268,7 @@ namespace RemedyGate.Services
                     if (progress != null)
                     {
                         double overallProgress = (processedFiles * 100.0) / totalFiles;
-                        progress?.Report(overallProgress);
+                        progress.Report(overallProgress);
                     }
 
                     Logger.Log($"Progress: {processedFiles}/{totalFiles} files processed");
@@ -421,7 +421,7 @@ namespace RemedyGate.Services
                     if (progress != null)
                     {
                         double overallProgress = (processedFiles * 100.0) / totalFiles;
-                        progress?.Report(overallProgress);
+                        progress.Report(overallProgress);
                     }
 
                     Logger.Log($"Progress: {processedFiles}/{totalFiles} files processed");
