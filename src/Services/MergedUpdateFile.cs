@@ -8,14 +8,14 @@ namespace RemedyGate.Services
     public class MergedUpdateFile : UpdateFileMeta
     {
         /// <summary>
-        /// 文件来源类型：Package 或 Custom
+        /// 文件来源类型：Base、CustomClient 或 CustomPackage
         /// </summary>
-        public string SourceType { get; set; } // "Package" or "Custom"
+        public string SourceType { get; set; } // "Base", "CustomClient" or "CustomPackage"
 
         /// <summary>
-        /// 来源名称（包名称或自定义文件名）
+        /// 来源名称（"Base"、自定义客户端名称或包名称）
         /// </summary>
-        public string SourceName { get; set; } // 包名或"自定义文件"
+        public string SourceName { get; set; } // "Base"、客户端名或包名
         
         /// <summary>
         /// 原始URL或BaseUrl

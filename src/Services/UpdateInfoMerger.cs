@@ -178,10 +178,10 @@ namespace RemedyGate.Services
                 httpClient.Timeout = System.TimeSpan.FromSeconds(10);
 
                 // The tick suffix defeats caching; it joins an existing query string with "&".
-                var response = await httpClient.GetStringAsync(url + (url.Contains('?') ? "&" : "?") + "t=" + System.DateTime.Now.Ticks);
+                var content = await httpClient.GetStringAsync(url + (url.Contains('?') ? "&" : "?") + "t=" + System.DateTime.Now.Ticks);
 
                 var serializer = new XmlSerializer(typeof(UpdateInfo));
-                using var reader = new StringReader(response);
+                using var reader = new StringReader(content);
                 // The cast also allows a null result when the document deserializes to nothing.
                 return (UpdateInfo?)serializer.Deserialize(reader);
             }

@@ -495,12 +495,12 @@ namespace RemedyGate.Services
             }
 
             // 3. По умолчанию - из основного UpdateInfoUrl сервера
-            string defaultBaseUrl = server.GetFullUpdateUrl(core.BaseUpdateUrl)
+            string defaultArchiveUrl = server.GetFullUpdateUrl(core.BaseUpdateUrl)
                 .Replace("UpdateInfo.xml", "")
                 .TrimEnd('/') + "/" + archiveName;
 
             Logger.Log($"✓ Archive from base client (default)");
-            return defaultBaseUrl;
+            return defaultArchiveUrl;
         }
 
         public async Task DownloadAndUpdateArchive(string archiveUrl, string targetFolder,
